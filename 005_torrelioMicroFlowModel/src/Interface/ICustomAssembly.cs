@@ -1,0 +1,10 @@
+namespace torrelio.MicroFlow.Model.Interface
+{
+    public interface ICustomAssembly
+    {
+        /// <summary>
+        /// Takes any number of string arguments, including none, and returns one string result.
+        /// </summary>
+        string Execute(params string[] data);
+    }
+}
