@@ -79,7 +79,7 @@ namespace torrelio.MicroFlow.Core
             log4net.Config.XmlConfigurator.ConfigureAndWatch(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "defaultlogfile.xml")));
 
             endpointConfiguration.DefineCriticalErrorAction(
-                onCriticalErrorAction: (context) =>
+                onCriticalError: (context) =>
                 {
                     var fatalMessage = $"Critical error shutting down:'{context.Error}'.";
                     Environment.FailFast(fatalMessage, context.Exception);

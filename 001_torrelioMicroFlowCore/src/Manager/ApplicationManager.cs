@@ -6,6 +6,7 @@ using System.Net;
 using torrelio.MicroFlow.Model.Config;
 using torrelio.MicroFlow.Util;
 using torrelio.MicroFlow.Logging;
+using LogHelper = torrelio.MicroFlow.Logging.LogHelper;
 using torrelio.MicroFlow.Core.Schedule;
 using torrelio.MicroFlow.Core.MonitorDocuments;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using torrelio.MicroFlow.Logging;
+using LogHelper = torrelio.MicroFlow.Logging.LogHelper;
 using torrelio.MicroFlow.Model.Config;
 using torrelio.MicroFlow.Util;
 

@@ -2,6 +2,7 @@ using torrelio.MicroFlow.Agent.Core.Config;
 using torrelio.MicroFlow.Agent.Core.Process;
 using torrelio.MicroFlow.Core.Manager;
 using torrelio.MicroFlow.Logging;
+using LogHelper = torrelio.MicroFlow.Logging.LogHelper;
 using torrelio.MicroFlow.Util;
 using System;
 using System.Net;

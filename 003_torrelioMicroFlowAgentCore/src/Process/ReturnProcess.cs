@@ -4,6 +4,7 @@ using torrelio.MicroFlow.Agent.Core.WSMicroFlow;
 using torrelio.MicroFlow.Data.Oracle;
 using torrelio.MicroFlow.Data.SQLServer;
 using torrelio.MicroFlow.Logging;
+using LogHelper = torrelio.MicroFlow.Logging.LogHelper;
 using torrelio.MicroFlow.Model.Interface;
 using torrelio.MicroFlow.Model.Process;
 using torrelio.MicroFlow.Util;
