@@ -44,6 +44,8 @@ namespace torrelio.MicroFlow.Core.Manager
             var content = XmlHelper.XmlSerialize<LoggerConfig>(loggerConfig, false, false);
             content = XmlHelper.RemoveAllNamespaces(content);
             File.WriteAllText(log4NetFilePath, content);
+
+            torrelio.custom.log4net.Config.XmlConfigurator.Configure(new FileInfo(log4NetFilePath));
         }
 
         public static void RegisterLogAgent(string logLevel, List<string> logNames = null)
@@ -67,6 +69,8 @@ namespace torrelio.MicroFlow.Core.Manager
             var content = XmlHelper.XmlSerialize<LoggerConfig>(loggerConfig, false, false);
             content = XmlHelper.RemoveAllNamespaces(content);
             File.WriteAllText(log4NetFilePath, content);
+
+            torrelio.custom.log4net.Config.XmlConfigurator.Configure(new FileInfo(log4NetFilePath));
         }
 
         public static void RegisterLogWebService(string logLevel, List<string> logNames = null)
