@@ -55,7 +55,7 @@ namespace torrelio.MicroFlow.Util
             var parentDirectory = Directory.GetParent(path).FullName;
             var parentParentDirectory = Directory.GetParent(path).FullName;
 
-            return Path.Combine(parentDirectory, "Config", "MicroFlowConfig.xml");
+            return Path.Combine(parentDirectory, "Config");
         }
 
         public string FindValue(string valueSearch)
