@@ -51,8 +51,8 @@ namespace torrelio.MicroFlow.Model.Util
                         (cloneableObject, fi.GetValue(cloneableObj));
                 }
 
-                // Collections were copied by reference above, so the list or dictionary written
-                // here is the one the source object also holds.
+                // A collection copied by reference above is replaced by a copy of its own, so the
+                // elements cloned here do not change the source object.
                 if (fi.FieldType.GetInterface("IEnumerable", true) != null)
                 {
                     IEnumerable collection = (IEnumerable)fi.GetValue(cloneableObj);
@@ -67,6 +67,8 @@ namespace torrelio.MicroFlow.Model.Util
                     {
                         IList list =
                             (IList)fieldInfo[i].GetValue(cloneableObject);
+                        if (ReferenceEquals(list, collection))
+                            fieldInfo[i].SetValue(cloneableObject, list = (IList)Activator.CreateInstance(list.GetType(), collection));
 
                         foreach (object obj in collection)
                         {
@@ -87,6 +89,8 @@ namespace torrelio.MicroFlow.Model.Util
                     {
                         IDictionary list =
                             (IDictionary)fieldInfo[i].GetValue(cloneableObject);
+                        if (ReferenceEquals(list, collection))
+                            fieldInfo[i].SetValue(cloneableObject, list = (IDictionary)Activator.CreateInstance(list.GetType(), collection));
 
                         j = 0;
 
