@@ -93,6 +93,11 @@ namespace torrelio.MicroFlow.Tests
             await mutator.MutateIncoming(incoming);
             Assert.Equal(body, incoming.Body);
 
+            // Uma nova tentativa chega com o corpo comprimido e os headers da primeira.
+            var retry = new MutateIncomingTransportMessageContext(outgoing.OutgoingBody, incoming.Headers);
+            await mutator.MutateIncoming(retry);
+            Assert.Equal(body, retry.Body);
+
             var plain = new MutateIncomingTransportMessageContext(body, new System.Collections.Generic.Dictionary<string, string>());
             await mutator.MutateIncoming(plain);
             Assert.Equal(body, plain.Body);

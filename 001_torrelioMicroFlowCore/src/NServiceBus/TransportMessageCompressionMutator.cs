@@ -7,7 +7,8 @@ namespace torrelio.MicroFlow.Core.NServiceBus
 {
     /// <summary>
     /// Comprime o corpo de cada mensagem enviada e o restaura ao receber. O header marca o corpo
-    /// comprimido, então uma mensagem sem ele é lida como veio.
+    /// comprimido, então uma mensagem sem ele é lida como veio; ele fica na mensagem, pois uma nova
+    /// tentativa volta com o corpo ainda comprimido.
     /// </summary>
     public class TransportMessageCompressionMutator : IMutateOutgoingTransportMessages, IMutateIncomingTransportMessages
     {
@@ -38,7 +39,6 @@ namespace torrelio.MicroFlow.Core.NServiceBus
                 input.CopyTo(output);
                 context.Body = output.ToArray();
             }
-            context.Headers.Remove(CompressionHeader);
             return Task.CompletedTask;
         }
     }
