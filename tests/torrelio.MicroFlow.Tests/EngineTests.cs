@@ -104,7 +104,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void E4_E1_Scheduled_workflows_run_on_their_timer_until_Stop()
+        public void E4_E1_A1_Scheduled_workflows_run_on_their_timer_until_Stop()
         {
             Assert.True(WaitFor(() => Directory.Exists(At("agendado")) && Directory.GetFiles(At("agendado")).Length >= 2));
             // Stop só depois que os primeiros passos do Agent já rodaram, pois o ThreadManager é o mesmo.
@@ -113,6 +113,9 @@ namespace torrelio.MicroFlow.Tests
             ApplicationManager.Stop();
             Assert.False(ThreadManager.Instance.VerifyThreadExists("Schedule"));
             Assert.Contains("Parando o InputProcess e todos os Owners.", ReadShared(Log("log.txt")));
+
+            Agent.Core.Manager.ApplicationManager.Instance.Stop();
+            Assert.Contains("Parando o agent", ReadShared(Log("log.txt")));
         }
 
         [Fact]
