@@ -114,12 +114,7 @@ namespace Oracle.ManagedDataAccess.Client
 
     public class OracleDataAdapter
     {
-        private readonly OracleCommand _command;
-
-        public OracleDataAdapter(OracleCommand command)
-        {
-            _command = command;
-        }
+        public OracleDataAdapter(OracleCommand command) { }
 
         public int Fill(DataSet dataSet)
         {
