@@ -58,7 +58,7 @@ namespace torrelio.MicroFlow.Core
             //Define serializer
             endpointConfiguration.UseSerialization<global::NServiceBus.NewtonsoftSerializer>().Settings(new JsonSerializerSettings()
             {
-                TypeNameHandling = TypeNameHandling.All,
+                TypeNameHandling = TypeNameHandling.None,
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore
             });
 

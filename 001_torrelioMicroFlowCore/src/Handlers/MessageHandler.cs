@@ -31,8 +31,7 @@ namespace torrelio.MicroFlow.Core.Handlers
             // NextExecutionDate has passed.
             if (message.NextExecutionDate > System.DateTime.Now)
             {
-                context.Send(message);
-                return Task.CompletedTask;
+                return context.Send(message);
             }
 
             // Busca as configurações do owner
@@ -79,8 +78,7 @@ namespace torrelio.MicroFlow.Core.Handlers
                     // TimeSpan 10 gives a delay of 10 seconds. This date is set on message, which
                     // is the same object as bag.InputProcess, so the re-sent message carries it.
                     message.NextExecutionDate = DateTime.Now.AddSeconds(!string.IsNullOrEmpty(message.TimeSpan.ToString()) && message.TimeSpan != 0 ? message.TimeSpan : 30);
-                    _context.Send(bag.InputProcess, sendOptions);
-                    return Task.CompletedTask;
+                    return _context.Send(bag.InputProcess, sendOptions);
                 }
 
                 if (bag.Exception != null)
@@ -116,8 +114,8 @@ namespace torrelio.MicroFlow.Core.Handlers
 
                 if (bag.OutputProcess.Documents != null && bag.OutputProcess.Documents.Count > 0)
                 {
-                    // The same OutputProcess object is changed and re-sent for each document. Only
-                    // the Document value differs between sends.
+                    // The same OutputProcess object is changed and re-sent for each document, once
+                    // the previous send has finished. Only the Document value differs between sends.
                     foreach (var document in bag.OutputProcess.Documents)
                     {
                         bag.OutputProcess.Owner = bag.InputProcess.Owner;
@@ -141,7 +139,7 @@ namespace torrelio.MicroFlow.Core.Handlers
                             bag.LogHelper.Info("{0} Próximo componente agendando para execução a partir das: {1}", _defaultMessage, bag.OutputProcess.NextExecutionDate);
                         }
 
-                        _context.Send(bag.OutputProcess, sendOptions);
+                        _context.Send(bag.OutputProcess, sendOptions).GetAwaiter().GetResult();
                     }
                 }
                 else
@@ -165,7 +163,7 @@ namespace torrelio.MicroFlow.Core.Handlers
                         bag.LogHelper.Info("{0} Próximo componente agendando para execução a partir das: {1}", _defaultMessage, bag.OutputProcess.NextExecutionDate);
                     }
 
-                    _context.Send(bag.OutputProcess, sendOptions);
+                    _context.Send(bag.OutputProcess, sendOptions).GetAwaiter().GetResult();
                 }
             }
         }

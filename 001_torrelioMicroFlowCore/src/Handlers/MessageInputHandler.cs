@@ -45,9 +45,7 @@ namespace torrelio.MicroFlow.Core.Handlers
             var ownerEndpoint = ApplicationManager.GetOwnerEndpoint(message.OwnerConfig);
 
             //Envia a mensagem para o componente de entrada do owner
-            ownerEndpoint.Send(process, options);
-
-            return Task.CompletedTask;
+            return ownerEndpoint.Send(process, options);
         }
     }
 }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using torrelio.MicroFlow.Model.Config;
 using torrelio.MicroFlow.Util;
 using torrelio.MicroFlow.Logging;
@@ -75,9 +76,12 @@ namespace torrelio.MicroFlow.Core.Manager
 
         /// <summary>
         /// Holds the shared "owners" endpoint plus one entry per owner that has a custom endpoint,
-        /// keyed by owner name. It is filled by StartOwnerEndpoint on its own thread.
+        /// keyed by owner name. It is filled by StartOwnerEndpoint on its own thread, and the input
+        /// endpoint starts only once it is full.
         /// </summary>
         private static Lazy<IDictionary<string, IEndpointInstance>> _ownerEndpoints = new Lazy<IDictionary<string, IEndpointInstance>>(() => new Dictionary<string, IEndpointInstance>());
+
+        private static readonly TaskCompletionSource<bool> _ownerEndpointsStarted = new TaskCompletionSource<bool>();
 
         public static string ConnectionString { get; set; }
 
@@ -87,8 +91,8 @@ namespace torrelio.MicroFlow.Core.Manager
 
 
         /// <summary>
-        /// Owners with no custom endpoint share the "owners" endpoint. If this is called before
-        /// StartOwnerEndpoint has added the key, the lookup throws KeyNotFoundException.
+        /// Owners with no custom endpoint share the "owners" endpoint. Every key is in place before
+        /// the input endpoint starts handling documents.
         /// </summary>
         public static IEndpointInstance GetOwnerEndpoint(Owner owner)
         {
@@ -185,6 +189,7 @@ namespace torrelio.MicroFlow.Core.Manager
 
             _log.Info("Aguardando configuração...");
 
+            await _ownerEndpointsStarted.Task.ConfigureAwait(false);
             await Endpoint.Start(inputEndpointConfiguration).ConfigureAwait(false);
 
             _log.Info("Incialização do InputProcess finalizada.");
@@ -234,6 +239,7 @@ namespace torrelio.MicroFlow.Core.Manager
             }
 
             _log.Info("Incialização do OwnerProcess finalizada.");
+            _ownerEndpointsStarted.TrySetResult(true);
 
             _log.Info("Incialização das Schedules.");
             var schedule = new ScheduleProcess("Schedule");

@@ -41,13 +41,14 @@ namespace torrelio.MicroFlow.Core.Manager
         }
 
         /// <summary>
-        /// Starts the named process only if it is Stopped or Unstarted. If no process has that
-        /// name, Find returns null and the state check throws NullReferenceException before the try
-        /// block.
+        /// Starts the named process only if it is Stopped or Unstarted. A name with no process
+        /// throws the not-found error.
         /// </summary>
         public void StartThread(string name)
         {
             var thread = _threadProcesses.Find(t => t.GetName() == name);
+            if (thread == null)
+                throw new Exception($"Thread com o nome '{name}' não foi encontrada.");
             if (thread.CheckState() == ThreadState.Stopped || thread.CheckState() == ThreadState.Unstarted)
             {
                 try

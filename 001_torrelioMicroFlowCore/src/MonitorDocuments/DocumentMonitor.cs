@@ -18,18 +18,21 @@ namespace torrelio.MicroFlow.Core.MonitorDocuments
         private static LogHelper _log => ApplicationManager.Log.Value;
         private Thread _monitorThread;
         private bool _isRunning;
+        private readonly ManualResetEvent _stopEvent = new ManualResetEvent(false);
 
 
         public void Start()
         {
             _log.Info("Monitor de documentos em processamento iniciado.");
             _isRunning = true;
+            _stopEvent.Reset();
             _monitorThread = new Thread(MonitorDocuments);
             _monitorThread.Start();
         }
         public void Stop()
         {
             _isRunning = false;
+            _stopEvent.Set();
             _monitorThread.Join();
         }
         private void MonitorDocuments()
@@ -45,7 +48,7 @@ namespace torrelio.MicroFlow.Core.MonitorDocuments
                     _log.Error(ex.ToString(), "Erro ao verificar documentos.");
                 }
 
-                Thread.Sleep(300000);
+                _stopEvent.WaitOne(300000);
             }
         }
         private void CheckAndRejectStalledDocuments()
@@ -66,7 +69,7 @@ namespace torrelio.MicroFlow.Core.MonitorDocuments
 
 
             }
-            else  if (connectionString.ToUpper().Contains("SERVER="))
+            else  if (connectionString.ToUpper().Contains("SERVER=") || connectionString.ToUpper().Contains("DATA SOURCE="))
             {
                 //SQL Server
                 _log.Info("Iniciando checkagem no banco SQLSERVER");
@@ -212,6 +215,7 @@ namespace torrelio.MicroFlow.Core.MonitorDocuments
                 catch (Exception ex)
                 {
                     _log.Error("Erro ao rejeitar documentos: " + ex.Message);
+                    return;
                 }
             }
             else
@@ -249,7 +253,7 @@ namespace torrelio.MicroFlow.Core.MonitorDocuments
                 return new OracleConnection(connectionString);
             }
 
-            if (connectionString.ToUpper().Contains("SERVER="))
+            if (connectionString.ToUpper().Contains("SERVER=") || connectionString.ToUpper().Contains("DATA SOURCE="))
             {
                 return new System.Data.SqlClient.SqlConnection(connectionString);
             }
