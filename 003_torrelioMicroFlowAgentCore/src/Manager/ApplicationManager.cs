@@ -82,7 +82,7 @@ namespace torrelio.MicroFlow.Agent.Core.Manager
 
             // Registra os loggers para os processos que estão sendo executados
             LogManager.RegisterLogAgent(_config.LogLevel, _config.AgentOwnerConfigurations
-                .Select(aoc => $"{aoc.OwnerId}_{ aoc.SendProcesses.FirstOrDefault().OwnerName }").ToList());
+                .Select(aoc => $"{aoc.OwnerId}_{ aoc.SendProcesses.Concat(aoc.ReturnProcesses).FirstOrDefault()?.OwnerName }").ToList());
 
             // Inicializar processos de envio e retorno de acordo com o número de ownerids configurados
             ExecuteOwnersProcess();
@@ -151,7 +151,7 @@ namespace torrelio.MicroFlow.Agent.Core.Manager
             foreach (var owner in _config.AgentOwnerConfigurations)
             {
                 var ownerName = string.Format("{0}_{1}", owner.OwnerId,
-                    owner.SendProcesses.FirstOrDefault().OwnerName);
+                    owner.SendProcesses.Concat(owner.ReturnProcesses).FirstOrDefault()?.OwnerName);
                 var log = LogManager.GetLog(ownerName);
 
                 //Processo de envio

@@ -252,6 +252,7 @@ namespace torrelio.MicroFlow.Agent.Core.Process
         private DataList GetWsReturn(torrelio.MicroFlow.Agent.Core.Config.Process process)
         {
             string messageWS = CreateMessageWS(process); // Creates the message that will be passed to the Web Service.
+            if (string.IsNullOrEmpty(messageWS)) return new DataList();
             string result = ExecuteWS(messageWS); // Gets the return message from the Web Service.
 
             // ExecuteWS returns null when the call fails, so a failed call becomes an empty batch

@@ -118,18 +118,23 @@ namespace torrelio.MicroFlow.Agent.Core.Process
             foreach (var fileName in fileNames)
             {
                 var content = GetFileContent(process, fileName);
+                if (content == null)
+                    continue;
 
-                // ExecuteWS catches its own errors and returns nothing, so the file below is
-                // deleted whether or not the send worked.
+                // ExecuteWS catches its own errors and tells whether the send worked, so the file
+                // below is deleted only once it was sent.
                 _messageWs = CreateMessageWs(process, content);
+                if (string.IsNullOrEmpty(_messageWs))
+                    continue;
 
                 _log.Info("[Send] - Efetuando comunicação com o WebService. OwnerId: {0}, Kind: {1}", process.OwnerId,
                     process.Kind);
 
-                ExecuteWS(process, _messageWs);
+                // A failed read, a failed serialization or a failed send leaves the file in the
+                // folder for the next pass.
+                if (!ExecuteWS(process, _messageWs))
+                    continue;
 
-                // A failed read gives empty content and a failed serialization gives an empty
-                // message; the file is still sent and removed in both cases.
                 RemoveFile(process, fileName);
             }
         }
@@ -170,8 +175,8 @@ namespace torrelio.MicroFlow.Agent.Core.Process
         }
 
         /// <summary>
-        /// Returns an empty string on any read error rather than throwing, so the caller cannot
-        /// tell an empty file from a failed read.
+        /// Returns null on any read error rather than throwing, so the caller can tell an empty file
+        /// from a failed read.
         /// </summary>
         private string GetFileContent(Config.Process process, string fileName)
         {
@@ -191,6 +196,7 @@ namespace torrelio.MicroFlow.Agent.Core.Process
             {
                 _log.Info("Erro ao ler o documento '{0}' - Erro: {1}", fileName, exception.Message);
                 _log.Error("Erro ao ler o documento '{0}' - Erro: {1}", fileName, exception);
+                return null;
             }
             return content;
         }
@@ -246,9 +252,9 @@ namespace torrelio.MicroFlow.Agent.Core.Process
 
         /// <summary>
         /// A new service client is built for every message. Failures are logged with the full
-        /// message body and then swallowed.
+        /// message body, and false is returned.
         /// </summary>
-        private void ExecuteWS(Config.Process process, string messageWs)
+        private bool ExecuteWS(Config.Process process, string messageWs)
         {
             try
             {
@@ -272,6 +278,7 @@ namespace torrelio.MicroFlow.Agent.Core.Process
                 ws.Send(messageWs);
 
                 _log.Info("Realizado com sucesso o envio do Web Service.");
+                return true;
             }
             catch (Exception exception)
             {
@@ -280,7 +287,7 @@ namespace torrelio.MicroFlow.Agent.Core.Process
                 _log.Error("Erro ao executar o envio do Web Service. Url: {0}, Message: {1}. Erro - {2}", _config.WSUrl,
                     messageWs, exception);
             }
-            
+            return false;
         }
 
         /// <summary>
@@ -344,14 +351,17 @@ namespace torrelio.MicroFlow.Agent.Core.Process
                                 var idDocument = row.ItemArray[0].ToString();
                                 var contentDocument = row.ItemArray[1].ToString();
 
-                                // Rows are marked as processed after the send even if the send
-                                // failed, because ExecuteWS does not report failure.
+                                // Rows are marked as processed only after a successful send;
+                                // the others stay pending for the next pass.
                                 _messageWs = CreateMessageWs(process, contentDocument);
+                                if (string.IsNullOrEmpty(_messageWs))
+                                    continue;
 
                                 _log.Info("[Send] - Efetuando comunicação com o WebService. OwnerId: {0}, Kind: {1}",
                                     process.OwnerId, process.Kind);
 
-                                ExecuteWS(process, _messageWs);
+                                if (!ExecuteWS(process, _messageWs))
+                                    continue;
 
                                 // Renova conexões
                                 try
@@ -418,11 +428,14 @@ namespace torrelio.MicroFlow.Agent.Core.Process
                                 var contentDocument = row.ItemArray[1].ToString();
 
                                 _messageWs = CreateMessageWs(process, contentDocument);
+                                if (string.IsNullOrEmpty(_messageWs))
+                                    continue;
 
                                 _log.Info("[Send] - Efetuando comunicação com o WebService. OwnerId: {0}, Kind: {1}",
                                     process.OwnerId, process.Kind);
 
-                                ExecuteWS(process, _messageWs);
+                                if (!ExecuteWS(process, _messageWs))
+                                    continue;
 
                                 // All rows reuse one connection, which is closed only after the
                                 // loop ends.
