@@ -52,7 +52,7 @@ namespace torrelio.MicroFlow.Util
                     var certificate = new X509Certificate2(FileToByteArray(directoryCertificate), passwordCertificate, X509KeyStorageFlags.Exportable);
                     
                     lock(_lock)
-                    { _certificates.Add(certName, certificate); }
+                    { _certificates[certName] = certificate; }
 
                     _certificate = certificate;
                     return _certificate;
@@ -64,7 +64,7 @@ namespace torrelio.MicroFlow.Util
                     {
                         var certificate = new X509Certificate2(certificateToFind);
                         lock (_lock)
-                        { _certificates.Add(certName, certificate); }
+                        { _certificates[certName] = certificate; }
 
                         _certificate = certificate;
                         return _certificate;

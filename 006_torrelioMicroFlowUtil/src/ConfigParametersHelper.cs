@@ -64,6 +64,8 @@ namespace torrelio.MicroFlow.Util
             {
                 UpdateConfigParameters();
             }
+            if (_config == null)
+                return null;
             foreach (var configPrm in _config.Owners)
             {
                 if (configPrm.ConfigParameters != null)

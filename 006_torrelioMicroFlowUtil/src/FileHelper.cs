@@ -82,7 +82,7 @@ namespace torrelio.MicroFlow.Util
             namePattern = Regex.Replace(namePattern, "{Ticks}", DateTime.Now.Ticks.ToString(), RegexOptions.IgnoreCase);
             if (namePattern.ToLower().IndexOf("{xpath") != -1)
             {
-                namePattern = XPathPatternNameReplace(namePattern.ToLower(), "{xpath", namePattern, content);
+                namePattern = XPathPatternNameReplace(namePattern, "{xpath", namePattern, content);
             }
             if (namePattern.ToLower().IndexOf("{valuetxt") != -1)
             {
@@ -95,12 +95,12 @@ namespace torrelio.MicroFlow.Util
         {
             String nameFileWork = namePattern;
             String patternFixe = String.Empty;
-            while (selectedPattern.Contains(patternName))
+            while (selectedPattern.ToLower().Contains(patternName))
             {
                 String xPath = nameFileWork.Split('|')[1];
                 patternFixe = patternName + "|" + xPath + "|}";
-                nameFileWork = nameFileWork.Replace(patternFixe, "");
-                selectedPattern = selectedPattern.Replace(patternFixe.ToLower(), XmlHelper.GetValueByXPathComplete(content, xPath, true));
+                nameFileWork = Regex.Replace(nameFileWork, Regex.Escape(patternFixe), "", RegexOptions.IgnoreCase);
+                selectedPattern = Regex.Replace(selectedPattern, Regex.Escape(patternFixe), match => XmlHelper.GetValueByXPathComplete(content, xPath, true), RegexOptions.IgnoreCase);
             }
             return selectedPattern;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -198,10 +199,10 @@ namespace torrelio.MicroFlow.Util
 
                 var returnType = xpExpression.ReturnType;
 
-                //if xpath compile result is boolean return directly
-                if (returnType.ToString().Equals("Boolean"))
+                //if xpath compile result is boolean or number return directly
+                if (returnType.ToString().Equals("Boolean") || returnType.ToString().Equals("Number"))
                 {
-                    return xPathNavigator.Evaluate(xpExpression).ToString();
+                    return Convert.ToString(xPathNavigator.Evaluate(xpExpression), CultureInfo.InvariantCulture);
                 }
 
                 var nodeIterator = xPathNavigator.Select(xpExpression);
@@ -275,7 +276,7 @@ namespace torrelio.MicroFlow.Util
             { 
                 // Use this try for skip destroying the document
             }
-            return string.Empty;        
+            return document;        
         }
     }
 
