@@ -49,8 +49,7 @@ namespace torrelio.MicroFlow.Data.Oracle
             };
             
             // Parameters are matched by name rather than by position, so the order of the list
-            // does not matter here. ExecuteDataReader does not set this, so there the parameters
-            // bind by position.
+            // does not matter here.
             sqlCommand.BindByName = true;
 
             if (parameters != null)
@@ -117,6 +116,8 @@ namespace torrelio.MicroFlow.Data.Oracle
                     CommandText = commandText,
                     Connection = _connection
                 };
+
+                sqlCommand.BindByName = true;
 
                 if (parameters != null)
                 {

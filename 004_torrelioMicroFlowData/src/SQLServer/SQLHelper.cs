@@ -246,14 +246,15 @@ namespace torrelio.MicroFlow.Data.SQLServer
         {
             try
             {
-                // If the commit fails the work is rolled back, and the commit error is not passed
-                // on to the caller. Calling this without an open transaction throws a
+                // If the commit fails the work is rolled back, and the commit error is passed on
+                // to the caller. Calling this without an open transaction throws a
                 // NullReferenceException.
                 _transaction.Commit();
             }
             catch (Exception)
             {
                 _transaction.Rollback();
+                throw;
             }
             finally
             {
