@@ -52,8 +52,8 @@ namespace torrelio.MicroFlow.Model.Util
                 }
 
                 // A collection copied by reference above is replaced by a copy of its own, so the
-                // elements cloned here do not change the source object.
-                if (fi.FieldType.GetInterface("IEnumerable", true) != null)
+                // elements cloned here do not change the source object; a null one stays null.
+                if (fi.FieldType.GetInterface("IEnumerable", true) != null && fi.GetValue(cloneableObj) != null)
                 {
                     IEnumerable collection = (IEnumerable)fi.GetValue(cloneableObj);
 
