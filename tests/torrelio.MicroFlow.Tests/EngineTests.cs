@@ -81,6 +81,19 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
+        public async Task E3_A_send_that_fails_fails_the_step_so_that_it_is_retried()
+        {
+            foreach (var kind in new[] { 4, 1 })
+                await Assert.ThrowsAsync<InvalidOperationException>(() => new MessageHandler().Handle(
+                    new MicroFlowProcess { Owner = 1, WorkFlowKind = 30, Kind = kind, Document = "<d/>", Protocol = Guid.NewGuid() }, new FailingSendContext()));
+        }
+
+        private class FailingSendContext : TestableMessageHandlerContext
+        {
+            public override Task Send(object message, SendOptions options) => Task.FromException(new InvalidOperationException("Fila indisponível"));
+        }
+
+        [Fact]
         public async Task E3_The_compression_mutator_restores_what_it_compressed_and_leaves_plain_bodies()
         {
             var body = System.Text.Encoding.UTF8.GetBytes(new string('x', 1000));
@@ -124,6 +137,11 @@ namespace torrelio.MicroFlow.Tests
             Assert.True(WaitFor(() => ReadShared(Log("logerror.txt")).Contains("SqlException")));
             Assert.Contains("Iniciando checkagem no banco SQLSERVER", ReadShared(Log("log.txt")));
             Assert.DoesNotContain("segredo", ReadShared(Log("log.txt")));
+
+            // Stop não espera a pausa de cinco minutos entre as verificações.
+            var monitor = new Core.MonitorDocuments.DocumentMonitor();
+            monitor.Start();
+            Assert.True(Task.Run(monitor.Stop).Wait(20000));
         }
     }
 }

@@ -55,9 +55,10 @@ namespace torrelio.MicroFlow.Tests
 
             Assert.Equal("42", XmlHelper.GetValueByXPathComplete(Nota, "/Nota/Numero", true));
             Assert.Equal("True", XmlHelper.GetValueByXPathComplete(Nota, "count(/Nota/Itens/Item) = 2", true));
+            Assert.Equal("1.5", XmlHelper.GetValueByXPathComplete(Nota, "sum(/Nota/Itens/Item) div 2", true));
             Assert.Equal("2", XmlHelper.GetValueByXPath2(Nota, "max(/Nota/Itens/Item)"));
             Assert.Contains("<Numero>7</Numero>", XmlHelper.SetValueByXpath(Nota, "/Nota/Numero", "7"));
-            Assert.Equal(string.Empty, XmlHelper.SetValueByXpath(Nota, "/Nota/Falta", "7"));
+            Assert.Contains("<Numero>42</Numero>", XmlHelper.SetValueByXpath(Nota, "/Nota/Falta", "7"));
             Assert.Contains(Environment.NewLine + "  <b", XmlHelper.FormatXml("<a><b/></a>"));
             Assert.Equal("texto", XmlHelper.BinDeserialize<string>(XmlHelper.BinSerialize("texto")));
         }
@@ -71,6 +72,9 @@ namespace torrelio.MicroFlow.Tests
             Assert.Equal("<a/>", FileHelper.RemoveBOM("\uFEFF<a/>"));
 
             Assert.Equal("42_" + DateTime.Now.ToString("yyyy") + ".xml", FileHelper.GetNameFilePattern("{xpath|/Nota/Numero|}_{Year}.xml", Nota));
+            var named = System.Threading.Tasks.Task.Run(() => FileHelper.GetNameFilePattern("Pedido_{XPath|/Nota/Numero|}_{XPath|/Nota/Itens/Item|}.xml", Nota));
+            Assert.True(named.Wait(10000));
+            Assert.Equal("Pedido_42_1.xml", named.Result);
             Assert.Equal("nf-99.txt", FileHelper.GetNameFilePattern("nf-{valuetxt|;§02§2|}.txt", "01;A;B\n02;X;99\n"));
             Assert.Equal("", FileHelper.GetValueText("01;A", "02", ";", 1));
             Assert.Matches("^[0-9a-f-]{36}$", FileHelper.GetNameFilePattern("{Guid}"));
@@ -207,6 +211,7 @@ namespace torrelio.MicroFlow.Tests
             Assert.Same(item, original.Items[0]);
             Assert.NotSame(item, clone.Items[0]);
             Assert.Equal("i", clone.Items[0].Name);
+            Assert.Null(((Clonable)new Clonable { Text = "y" }.Clone()).Items);
 
             var logger = XmlHelper.XmlSerialize<LoggerConfig>(new LoggerConfig { Appender = { new Appender() } });
             Assert.Contains("torrelio.custom.log4net.Appender.FileAppender+MinimalLock", logger);

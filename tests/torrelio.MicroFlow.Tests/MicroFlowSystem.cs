@@ -100,12 +100,15 @@ namespace torrelio.MicroFlow.Tests
   <Component Kind=""4""><ComponentName>Teste</ComponentName><FlowKinds><Kind>2</Kind><Kind>3</Kind></FlowKinds><ComponentData>documentos</ComponentData></Component>
 </WorkFlowComponents>");
             File.WriteAllText(Path.Combine(config, "MicroFlowAgentConfig.xml"),
-                $"<MicroFlowAgent><OwnerId>1,2</OwnerId><WSUrl>http://127.0.0.1:{port}/Service.asmx</WSUrl><LogLevel>DEBUG</LogLevel></MicroFlowAgent>");
+                $"<MicroFlowAgent><OwnerId>1,2,3</OwnerId><WSUrl>http://127.0.0.1:{port}/Service.asmx</WSUrl><LogLevel>DEBUG</LogLevel></MicroFlowAgent>");
 
             // Um documento em latin-1 para o envio e um documento esperando no retorno de cada owner.
             Directory.CreateDirectory(At("envio"));
             File.WriteAllBytes(At("envio", "pedido.xml"), System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(
                 "<Documento><Numero>77</Numero><Texto>Descrição da operação de exportação: ação, emissão e situação não são válidas para a região.</Texto></Documento>"));
+            // Um documento que não cabe numa mensagem XML e um que não pode ser lido ficam na pasta.
+            File.WriteAllText(At("envio", "controle.xml"), "<Documento>\u0001</Documento>");
+            System.Diagnostics.Process.Start("ln", $"-s {At("sumido.xml")} {At("envio", "quebrado.xml")}").WaitForExit();
             Directory.CreateDirectory(At("ws", "1", "10"));
             File.WriteAllText(At("ws", "1", "10", "retorno.xml"), "<Documento><Numero>123</Numero></Documento>");
             Directory.CreateDirectory(At("ws", "2", "10"));
@@ -128,6 +131,9 @@ namespace torrelio.MicroFlow.Tests
       <Process><OwnerId>2</OwnerId><OwnerName>Filial</OwnerName><Kind>10</Kind><QuantityDocumentsToReturn>5</QuantityDocumentsToReturn><DatabaseConfig><Provider>ORACLE</Provider>
         <ConnectionString>Data Source=(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST=localhost)(PORT=1)));User Id=microflow;Password=segredo</ConnectionString><IntegrationTableName>TBRETORNO</IntegrationTableName></DatabaseConfig></Process>
       <Process><OwnerId>2</OwnerId><OwnerName>Filial</OwnerName><Kind>11</Kind><QuantityDocumentsToReturn>5</QuantityDocumentsToReturn><DatabaseConfig><Provider>SQLSERVER</Provider><IntegrationTableName>tb retorno</IntegrationTableName></DatabaseConfig></Process></ReturnProcesses>
+  </AgentOwnerConfiguration>
+  <AgentOwnerConfiguration OwnerId=""3""><ReturnProcesses><Process><OwnerId>3</OwnerId><OwnerName>Loja</OwnerName><Kind>10</Kind><QuantityDocumentsToReturn>5</QuantityDocumentsToReturn>
+      <DirectoryConfig><Path>{At("retorno3")}</Path><SaveNamePattern>{{Guid}}.xml</SaveNamePattern></DirectoryConfig></Process></ReturnProcesses>
   </AgentOwnerConfiguration>
 </AgentOwnerConfigurations></MicroFlowAgent>");
             StandIn = new Service(webServiceConfig, At("ws"));
