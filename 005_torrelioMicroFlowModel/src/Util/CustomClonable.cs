@@ -94,7 +94,7 @@ namespace torrelio.MicroFlow.Model.Util
 
                         j = 0;
 
-                        foreach (DictionaryEntry de in collection)
+                        foreach (DictionaryEntry de in (IDictionary)collection)
                         {
                             if (de.Value.GetType().GetInterface("ICloneable", true) != null)
                             {
