@@ -204,13 +204,15 @@ namespace torrelio.MicroFlow.Tests
             Assert.Equal("", new DbParams().ToString());
 
             var item = new ConfigParameter { Name = "i" };
-            var original = new Clonable { Text = "x", Parameter = new ConfigParameter { Name = "p" }, Items = new List<ConfigParameter> { item } };
+            var original = new Clonable { Text = "x", Parameter = new ConfigParameter { Name = "p" }, Items = new List<ConfigParameter> { item }, Map = new Dictionary<string, ConfigParameter> { ["m"] = item } };
             var clone = (Clonable)original.Clone();
             Assert.Equal("x", clone.Text);
             Assert.NotSame(original.Parameter, clone.Parameter);
             Assert.Same(item, original.Items[0]);
             Assert.NotSame(item, clone.Items[0]);
             Assert.Equal("i", clone.Items[0].Name);
+            Assert.Same(item, original.Map["m"]);
+            Assert.NotSame(item, clone.Map["m"]);
             Assert.Null(((Clonable)new Clonable { Text = "y" }.Clone()).Items);
 
             var logger = XmlHelper.XmlSerialize<LoggerConfig>(new LoggerConfig { Appender = { new Appender() } });
@@ -222,6 +224,7 @@ namespace torrelio.MicroFlow.Tests
             public string Text;
             public ConfigParameter Parameter;
             public List<ConfigParameter> Items;
+            public Dictionary<string, ConfigParameter> Map;
         }
     }
 }
