@@ -77,7 +77,7 @@ namespace torrelio.MicroFlow.Core.Handlers
                     // The retry delay is TimeSpan seconds, or 30 when TimeSpan is 0. For example,
                     // TimeSpan 10 gives a delay of 10 seconds. This date is set on message, which
                     // is the same object as bag.InputProcess, so the re-sent message carries it.
-                    message.NextExecutionDate = DateTime.Now.AddSeconds(!string.IsNullOrEmpty(message.TimeSpan.ToString()) && message.TimeSpan != 0 ? message.TimeSpan : 30);
+                    message.NextExecutionDate = DateTime.Now.AddSeconds(message.TimeSpan != 0 ? message.TimeSpan : 30);
                     return _context.Send(bag.InputProcess, sendOptions);
                 }
 

@@ -124,14 +124,14 @@ namespace torrelio.MicroFlow.Core.Manager
 
 
             var inputThread = new System.Threading.Thread(new System.Threading.ThreadStart(StartInputEndpoint));
-            var effectiveThread = new System.Threading.Thread(new System.Threading.ThreadStart(StartOwnerEndpoint));
+            var ownerThread = new System.Threading.Thread(new System.Threading.ThreadStart(StartOwnerEndpoint));
 
             inputThread.Start();
-            effectiveThread.Start();
+            ownerThread.Start();
 
-            var ownerFolderMonitorOneTime = new DocumentMonitor();
+            var documentMonitor = new DocumentMonitor();
 
-            ownerFolderMonitorOneTime.Start();
+            documentMonitor.Start();
 
         }
 

@@ -194,7 +194,7 @@ namespace torrelio.MicroFlow.Core.MonitorDocuments
                 //Oracle
                 updateQuery = @"UPDATE TBDOCUMENTS 
                          SET STATUS = 1, LASTMESSAGE = :LASTMESSAGE 
-                         WHERE DOCID IN (" + string.Join(", ", documentIds.Select((id, index) => string.Format(":DOCUMENTID{0}", (object)index))) + ")";
+                         WHERE DOCID IN (" + string.Join(", ", documentIds.Select((id, index) => string.Format(":DOCUMENTID{0}", index))) + ")";
 
                 var parameters = new List<OracleParameter>
                 {
@@ -203,13 +203,13 @@ namespace torrelio.MicroFlow.Core.MonitorDocuments
 
                 for (int i = 0; i < documentIds.Count; i++)
                 {
-                    parameters.Add(new OracleParameter(string.Format(":DOCUMENTID{0}", (object)i), (object)documentIds[i]));
+                    parameters.Add(new OracleParameter(string.Format(":DOCUMENTID{0}", i), documentIds[i]));
                 }
 
                 try
                 {
                     var helper = new OracleHelper(connectionString);
-                    var result = helper.ExecuteCommand(updateQuery, (IEnumerable<OracleParameter>)parameters);
+                    helper.ExecuteCommand(updateQuery, parameters);
                     _log.Info("Documentos rejeitados.");
                 }
                 catch (Exception ex)
@@ -223,7 +223,7 @@ namespace torrelio.MicroFlow.Core.MonitorDocuments
                 //SQL Server
                 updateQuery = @"UPDATE tbDocuments 
                          SET Status = 1, LastMessage = @LastMessage 
-                         WHERE DocId IN (" + string.Join(", ", documentIds.Select((id, index) => string.Format("@DocumentId{0}", (object)index))) + ")";
+                         WHERE DocId IN (" + string.Join(", ", documentIds.Select((id, index) => string.Format("@DocumentId{0}", index))) + ")";
                 using (var connection = GetDatabaseConnection(connectionString))
                 {
                     connection.Open();

@@ -59,7 +59,7 @@ namespace torrelio.MicroFlow.Core.Schedule
                             process.Document = string.Empty;
                             process.InsertDate = DateTime.Now;
                             process.Protocol = Guid.NewGuid();
-                            process.Status = 0;
+                            process.Status = Model.SupportClasses.Enum.ProcessStatus.Start;
 
                             var endpoint = ApplicationManager.GetOwnerEndpoint(owner);
                             var sendOptions = new SendOptions();

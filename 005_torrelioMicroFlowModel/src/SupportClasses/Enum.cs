@@ -3,7 +3,7 @@ namespace torrelio.MicroFlow.Model.SupportClasses
     public static class Enum
     {
         /// <summary>
-        /// Status de MicroFlowProcess; a Schedule inicia os seus processos com o mesmo valor 0.
+        /// Status de MicroFlowProcess ao iniciar um workflow.
         /// </summary>
         public static class ProcessStatus
         {
