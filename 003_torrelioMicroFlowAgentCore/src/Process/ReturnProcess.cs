@@ -70,8 +70,7 @@ namespace torrelio.MicroFlow.Agent.Core.Process
         /// <returns></returns>
         public string GetName()
         {
-            string result = _processThread.Name;
-            return result;
+            return _processThread.Name;
         }
 
         /// <summary>
@@ -98,8 +97,7 @@ namespace torrelio.MicroFlow.Agent.Core.Process
         /// </summary>
         public ThreadState CheckState()
         {
-            ThreadState result = _processThread.ThreadState;
-            return result;
+            return _processThread.ThreadState;
         }
 
         /// <summary>
@@ -441,7 +439,6 @@ namespace torrelio.MicroFlow.Agent.Core.Process
         private void InsertOracleReturnDocuments(string queryInsertDocument, string content, string protocol,
             torrelio.MicroFlow.Agent.Core.Config.Process process)
         {
-            DataSet ds = null;
             OracleHelper daoOracle = null;
 
             try
@@ -476,7 +473,7 @@ namespace torrelio.MicroFlow.Agent.Core.Process
                     ls.Add(documentData);
 
                     // The insert runs through SelectRegisters; the returned DataSet is not used.
-                    ds = daoOracle.SelectRegisters(queryInsertDocument, ls); // Insert the response into the oracle bank.
+                    daoOracle.SelectRegisters(queryInsertDocument, ls); // Insert the response into the oracle bank.
 
                     _log.Info($"Inserido com sucesso o documento no banco. Protocolo: '{protocol}'");
                     _log.Debug(
@@ -500,8 +497,6 @@ namespace torrelio.MicroFlow.Agent.Core.Process
             string content, string protocol,
             torrelio.MicroFlow.Agent.Core.Config.Process process)
         {
-            DataSet ds = null;
-
             try
             {
                 var ls = new List<SqlParameter>
@@ -513,7 +508,7 @@ namespace torrelio.MicroFlow.Agent.Core.Process
 
                 // Errors are logged per document, so one failed insert does not stop the remaining
                 // items or close the shared connection.
-                ds = daoSqlServer.SelectRegisters(querySqlServerInsertDocument,
+                daoSqlServer.SelectRegisters(querySqlServerInsertDocument,
                     ls); // Insert the response into the SQLServer bank.
 
                 _log.Info($"Inserido com sucesso o documento no banco. Protocolo: '{protocol}'");

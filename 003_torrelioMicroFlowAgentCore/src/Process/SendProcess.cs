@@ -108,12 +108,12 @@ namespace torrelio.MicroFlow.Agent.Core.Process
             var fileNames = GetFiles(process);
 
             // limita a quantidade de arquivos para no máximo o que foi setado no arquivo de config
-            if (fileNames.ToList().Count > process.DirectoryConfig.QuantityFilesToSend)
+            if (fileNames.Length > process.DirectoryConfig.QuantityFilesToSend)
                 fileNames = fileNames.Take(process.DirectoryConfig.QuantityFilesToSend).ToArray();
 
             // Nothing is logged on an empty pass, which keeps idle polling out of the log.
-            if (fileNames.ToList().Count > 0)
-                _log.Info("Foram encontrados {0} arquivos para processamento.", fileNames.ToList().Count);
+            if (fileNames.Length > 0)
+                _log.Info("Foram encontrados {0} arquivos para processamento.", fileNames.Length);
 
             foreach (var fileName in fileNames)
             {
@@ -496,8 +496,8 @@ namespace torrelio.MicroFlow.Agent.Core.Process
                     new OracleParameter("ID", idDocument),
                 };
 
-                // The UPDATE goes through SelectRegisters; the shown code ignores the result and
-                // relies only on the side effect.
+                // The UPDATE goes through SelectRegisters; the result is ignored and only the
+                // side effect counts.
                 dao.SelectRegisters(queryUpdateRegister, parameters);
 
                 _log.Info("Realizado com sucesso a alteração do status do registro Id: '{0}', para status 'Processado'", idDocument);
