@@ -76,7 +76,7 @@ namespace torrelio.MicroFlow.Util
                 try { store.Close(); } catch { store = null; }
             }
 
-            return _certificate ?? null;
+            return _certificate;
         }
 
         public static X509Certificate LoadX509Certificate(string friendlyName)

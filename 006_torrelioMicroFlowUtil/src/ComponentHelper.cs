@@ -76,16 +76,16 @@ namespace torrelio.MicroFlow.Util
 
         public static string GetComponentName(Type type)
         {
-            var methodName = type.GetMethod("GetComponentName");
+            var method = type.GetMethod("GetComponentName");
             var componentClass = Activator.CreateInstance(type);
-            return methodName.Invoke(componentClass, null).ToString();
+            return method.Invoke(componentClass, null).ToString();
         }
 
         public static string GetComponentSample(Type type)
         {
-            var methodName = type.GetMethod("GetComponentSample");
+            var method = type.GetMethod("GetComponentSample");
             var componentClass = Activator.CreateInstance(type);
-            return methodName.Invoke(componentClass, null).ToString();
+            return method.Invoke(componentClass, null).ToString();
         }
     }
 }

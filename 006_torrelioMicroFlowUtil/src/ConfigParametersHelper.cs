@@ -53,7 +53,6 @@ namespace torrelio.MicroFlow.Util
         {
             var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var parentDirectory = Directory.GetParent(path).FullName;
-            var parentParentDirectory = Directory.GetParent(path).FullName;
 
             return Path.Combine(parentDirectory, "Config");
         }
