@@ -16,7 +16,7 @@ namespace torrelio.MicroFlow.Tests
         public AgentTests() => EnsureStarted();
 
         [Fact]
-        public void A1_Start_fetches_the_configuration_and_starts_a_send_and_a_return_thread_per_owner()
+        public void Start_fetches_the_configuration_and_starts_a_send_and_a_return_thread_per_owner()
         {
             Assert.True(WaitFor(() => Regex.Matches(ReadShared(Log("log.txt")), "Executando processo de retorno do Web Service.").Count == 3));
             var log = ReadShared(Log("log.txt"));
@@ -28,7 +28,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void A2_A_file_in_the_send_folder_is_read_in_its_charset_sent_and_deleted()
+        public void A_file_in_the_send_folder_is_read_in_its_charset_sent_and_deleted()
         {
             Assert.True(WaitFor(() => Directory.Exists(At("arquivo&1")) && Directory.GetFiles(At("arquivo&1")).Any(f => ReadShared(f).Contains("<Numero>77</Numero>"))));
             var sent = Directory.GetFiles(At("arquivo&1")).Select(ReadShared).First(c => c.Contains("<Numero>77</Numero>"));
@@ -37,7 +37,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void A2_A_file_that_cannot_be_read_put_in_a_message_or_sent_stays_in_the_send_folder()
+        public void A_file_that_cannot_be_read_put_in_a_message_or_sent_stays_in_the_send_folder()
         {
             Assert.True(WaitFor(() => ReadShared(Log("1_Matriz", "logerror.txt")).Contains("Erro ao criar a messagem para o Web Service")));
             Assert.True(WaitFor(() => ReadShared(Log("1_Matriz", "logerror.txt")).Contains("Erro ao ler o documento")));
@@ -57,7 +57,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void A4_Returned_documents_are_saved_under_the_SaveNamePattern()
+        public void Returned_documents_are_saved_under_the_SaveNamePattern()
         {
             Assert.True(WaitFor(() => Directory.Exists(At("retorno")) && Directory.GetFiles(At("retorno"), "123_*.xml").Length == 1));
             Assert.Equal("<Documento><Numero>123</Numero></Documento>", ReadShared(Directory.GetFiles(At("retorno"), "123_*.xml")[0]));
@@ -65,7 +65,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void A3_A5_Table_processes_log_an_absent_database_and_refuse_invalid_table_names()
+        public void Table_processes_log_an_absent_database_and_refuse_invalid_table_names()
         {
             Assert.True(WaitFor(() => ReadShared(Log("2_Filial", "logerror.txt")).Contains("Nome de tabela inválido. Tabela: tb;DROP")));
             Assert.True(WaitFor(() => ReadShared(Log("2_Filial", "logerror.txt")).Contains("Erro ao inserir o documento no banco. Protocolo: 'filial'")));

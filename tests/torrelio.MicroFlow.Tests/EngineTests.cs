@@ -21,7 +21,7 @@ namespace torrelio.MicroFlow.Tests
         public EngineTests() => EnsureStarted();
 
         [Fact]
-        public void E1_Start_loads_the_config_the_components_and_the_logs()
+        public void Start_loads_the_config_the_components_and_the_logs()
         {
             // O valor com '&' só chega inteiro se a Engine o codificou antes de ler o XML.
             Assert.Equal(At("arquivo&1"), ApplicationManager.Config.GetOwnerById(1).WorkFlows[0].Component[0].ComponentData.ToString());
@@ -31,7 +31,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void E2_E3_A_document_runs_both_steps_on_the_shared_and_the_custom_endpoint()
+        public void A_document_runs_both_steps_on_the_shared_and_the_custom_endpoint()
         {
             foreach (var owner in new[] { 1, 2 })
             {
@@ -46,7 +46,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public async Task E3_A_failing_step_is_retried_up_to_three_times_then_follows_its_error_flows()
+        public async Task A_failing_step_is_retried_up_to_three_times_then_follows_its_error_flows()
         {
             var context = new TestableMessageHandlerContext();
             var process = new MicroFlowProcess { Owner = 1, WorkFlowKind = 30, Kind = 1, Document = "<d/>", Protocol = Guid.NewGuid() };
@@ -67,7 +67,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public async Task E3_Each_document_goes_to_each_flow_kind_and_a_message_not_due_is_held()
+        public async Task Each_document_goes_to_each_flow_kind_and_a_message_not_due_is_held()
         {
             var context = new TestableMessageHandlerContext();
             await new MessageHandler().Handle(new MicroFlowProcess { Owner = 1, WorkFlowKind = 30, Kind = 4, Document = "<d/>", Protocol = Guid.NewGuid() }, context);
@@ -81,7 +81,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public async Task E3_A_send_that_fails_fails_the_step_so_that_it_is_retried()
+        public async Task A_send_that_fails_fails_the_step_so_that_it_is_retried()
         {
             foreach (var kind in new[] { 4, 1 })
                 await Assert.ThrowsAsync<InvalidOperationException>(() => new MessageHandler().Handle(
@@ -94,7 +94,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public async Task E3_The_compression_mutator_restores_what_it_compressed_and_leaves_plain_bodies()
+        public async Task The_compression_mutator_restores_what_it_compressed_and_leaves_plain_bodies()
         {
             var body = System.Text.Encoding.UTF8.GetBytes(new string('x', 1000));
             var outgoing = new MutateOutgoingTransportMessageContext(body, new object(), new System.Collections.Generic.Dictionary<string, string>(), null, null);
@@ -117,7 +117,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void E4_E1_A1_Scheduled_workflows_run_on_their_timer_until_Stop()
+        public void Scheduled_workflows_run_on_their_timer_until_Stop()
         {
             Assert.True(WaitFor(() => Directory.Exists(At("agendado")) && Directory.GetFiles(At("agendado")).Length >= 2));
             // Stop só depois que os primeiros passos do Agent já rodaram, pois o ThreadManager é o mesmo.
@@ -132,7 +132,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void E5_Stalled_documents_check_logs_an_absent_database_and_the_engine_goes_on()
+        public void Stalled_documents_check_logs_an_absent_database_and_the_engine_goes_on()
         {
             Assert.True(WaitFor(() => ReadShared(Log("logerror.txt")).Contains("SqlException")));
             Assert.Contains("Iniciando checkagem no banco SQLSERVER", ReadShared(Log("log.txt")));

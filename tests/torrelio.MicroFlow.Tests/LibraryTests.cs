@@ -22,19 +22,19 @@ namespace torrelio.MicroFlow.Tests
     public class LoggingTests
     {
         [Fact]
-        public void L1_Errors_go_to_the_error_log_and_the_rest_to_the_log()
+        public void Errors_go_to_the_error_log_and_the_rest_to_the_log()
         {
             EnsureStarted();
             var log = LogManager.GetLog("Matriz1");
-            log.Info("L1 info {0}", 1);
-            log.Error("L1 erro {0}", 2);
-            log.Fatal("L1 fatal");
+            log.Info("Teste info {0}", 1);
+            log.Error("Teste erro {0}", 2);
+            log.Fatal("Teste fatal");
 
-            Assert.True(WaitFor(() => ReadShared(Log("Matriz", "logerror.txt")).Contains("L1 erro 2")));
+            Assert.True(WaitFor(() => ReadShared(Log("Matriz", "logerror.txt")).Contains("Teste erro 2")));
             var info = ReadShared(Log("Matriz", "log.txt"));
-            Assert.Contains("L1 info 1", info);
-            Assert.Contains("L1 fatal", info);
-            Assert.DoesNotContain("L1 erro", info);
+            Assert.Contains("Teste info 1", info);
+            Assert.Contains("Teste fatal", info);
+            Assert.DoesNotContain("Teste erro", info);
             Assert.Contains("Web Service escutando em", ReadShared(Path.Combine(Home, "bin", "Log", "log.txt")));
         }
     }
@@ -44,7 +44,7 @@ namespace torrelio.MicroFlow.Tests
         private const string Nota = "<n:Nota xmlns:n=\"urn:nota\"><n:Numero>42</n:Numero><n:Itens><n:Item>1</n:Item><n:Item>2</n:Item></n:Itens></n:Nota>";
 
         [Fact]
-        public void L2_XmlHelper_serializes_and_looks_up_values()
+        public void XmlHelper_serializes_and_looks_up_values()
         {
             var message = new MicroFlowMessageReturn { Success = true, MessageCode = MessageEnum.WS_AcceptedMessage, AdditionalData = new CData("<a>&</a>") };
             var xml = XmlHelper.XmlSerialize<MicroFlowMessageReturn>(message, true);
@@ -64,7 +64,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void L3_FileHelper_reads_in_the_detected_charset_and_fills_name_patterns()
+        public void FileHelper_reads_in_the_detected_charset_and_fills_name_patterns()
         {
             var path = Path.GetTempFileName();
             File.WriteAllBytes(path, System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes("Descrição da operação: emissão, situação e região não são válidas."));
@@ -81,7 +81,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void L4_ConfigParametersHelper_finds_a_value_across_the_owners_or_in_one()
+        public void ConfigParametersHelper_finds_a_value_across_the_owners_or_in_one()
         {
             EnsureStarted();
             File.WriteAllText(Path.Combine(Home, "Config", "ConfigParameters.xml"), @"<MicroFlowConfig>
@@ -94,7 +94,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void L5_CertificateLoader_loads_a_pfx_file_once_and_looks_in_the_store_by_name()
+        public void CertificateLoader_loads_a_pfx_file_once_and_looks_in_the_store_by_name()
         {
             var pfx = Path.Combine(Home, "bin", "Data", "teste.pfx");
             var certificate = CertificateLoader.Instance.LoadCertificateOnStore("pfx", pfx, "senha", true);
@@ -107,7 +107,7 @@ namespace torrelio.MicroFlow.Tests
     public class CoreLibraryTests
     {
         [Fact]
-        public void L6_CustomManager_creates_the_class_from_a_dll_beside_the_core()
+        public void CustomManager_creates_the_class_from_a_dll_beside_the_core()
         {
             var custom = CustomManager.GetCustomAssemblyInstance("torrelio.MicroFlow.TestComponent.dll", "Upper");
             Assert.Equal("A|B", custom.Execute("a", "b"));
@@ -118,7 +118,7 @@ namespace torrelio.MicroFlow.Tests
     public class DataTests
     {
         [Fact]
-        public void L7_SQLite_writes_and_reads_back_through_the_dao_helper()
+        public void SQLite_writes_and_reads_back_through_the_dao_helper()
         {
             var dao = SQLiteDaoManager.Instance.GetDaoHelper(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"));
             dao.ExecuteNonQuery("CREATE TABLE Doc (Id INTEGER, Texto TEXT, Dados BLOB)");
@@ -134,7 +134,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void L8_SQLHelper_converts_values_and_both_helpers_refuse_an_absent_database()
+        public void SQLHelper_converts_values_and_both_helpers_refuse_an_absent_database()
         {
             Assert.Null(SQLHelper.GetValueInt(DBNull.Value));
             Assert.Equal(5, SQLHelper.GetValueInt(5L));
@@ -153,7 +153,7 @@ namespace torrelio.MicroFlow.Tests
     public class ModelTests
     {
         [Fact]
-        public void L9_Owner_Clone_copies_deeply_and_keeps_the_id_only_when_asked()
+        public void Owner_Clone_copies_deeply_and_keeps_the_id_only_when_asked()
         {
             var owner = new Owner
             {
@@ -180,7 +180,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void L9_Send_and_return_types_follow_the_directory_then_the_provider()
+        public void Send_and_return_types_follow_the_directory_then_the_provider()
         {
             var owner = new Owner();
             Assert.Equal("-", owner.GetSendType());
@@ -193,7 +193,7 @@ namespace torrelio.MicroFlow.Tests
         }
 
         [Fact]
-        public void L9_Config_lookups_texts_and_reflection_clone()
+        public void Config_lookups_texts_and_reflection_clone()
         {
             var config = new MicroFlowConfig { Owners = { new Owner { Id = 1 }, new Owner { Id = 2 } } };
             Assert.Same(config.Owners[1], config.GetOwnerById(2));
